@@ -52,7 +52,7 @@ namespace QuickBootX.Tests
         public void CreatePacksDefaultXexUnderItsShortName()
         {
             var Creator = new QuickBootX();
-            Assert.True(Creator.UpdateConfig("Hdd:\\Games\\", "default.xex"));
+            Assert.True(Creator.UpdateConfig("Hdd:\\Games\\", "a.xex"));
             Assert.True(Creator.CreatePackage("Game", false, true, Drive, "About"));
             byte[] Data = Package("Game");
             Assert.True(Holds(Data, "default.xex"));
