@@ -92,44 +92,55 @@ namespace QuickBootX
                 return false;
             }
 
-            //Safety check, remove unwanted chars, sometimes used as file creation or saving, better safe than sorry!
-            if (AutoMode)
+            try //the save drive may be missing, read-only or full
             {
-                string[] CharsToRemove = { ">", "<", "=", "?", ":", ";", "\"", "*", "+", ",", "/", "\\", "|", ".", " " };
+                //Safety check, remove unwanted chars, sometimes used as file creation or saving, better safe than sorry!
+                if (AutoMode)
+                {
+                    string[] CharsToRemove = { ">", "<", "=", "?", ":", ";", "\"", "*", "+", ",", "/", "\\", "|", ".", " " };
 
-                foreach (string i in CharsToRemove) { GameName = GameName.Replace(i, ""); }
+                    foreach (string i in CharsToRemove) { GameName = GameName.Replace(i, ""); }
                 
-                // GameName has already lost every space, so the later Replace(" ", "") calls
-                // change nothing; the file name is the sanitised title as is. An all-symbol title
-                // leaves an empty name, so the path ends at the folder itself.
-                if (!Directory.Exists(saveDrive + "Content\\0000000000000000\\C0DE9999\\" + (Demo ? "\\00080000\\" : "\\00007000\\")))
-                { Directory.CreateDirectory(saveDrive + "Content\\0000000000000000\\C0DE9999\\" + (Demo ? "\\00080000" : "\\00007000")); }
+                    // GameName has already lost every space, so the later Replace(" ", "") calls
+                    // change nothing; the file name is the sanitised title as is. An all-symbol title
+                    // leaves an empty name, so the path ends at the folder itself.
+                    if (!Directory.Exists(saveDrive + "Content\\0000000000000000\\C0DE9999\\" + (Demo ? "\\00080000\\" : "\\00007000\\")))
+                    { Directory.CreateDirectory(saveDrive + "Content\\0000000000000000\\C0DE9999\\" + (Demo ? "\\00080000" : "\\00007000")); }
 
-                //-- Create the file System File
-                FileStream IOS = File.Open((saveDrive + "Content\\0000000000000000\\C0DE9999\\" + (Demo ? "\\00080000\\" : "\\00007000\\"))
-                    + GameName.Replace(" ", ""), FileMode.Create);
-                IOS.Close();
+                    //-- Create the file System File
+                    FileStream IOS = File.Open((saveDrive + "Content\\0000000000000000\\C0DE9999\\" + (Demo ? "\\00080000\\" : "\\00007000\\"))
+                        + GameName.Replace(" ", ""), FileMode.Create);
+                    IOS.Close();
 
-                //Opens the file using the DJsIO class
-                DJIO[2] = new DJsIO((saveDrive + "Content\\0000000000000000\\C0DE9999\\" +  (Demo ? "\\00080000\\" : "\\00007000\\"))
-                    + GameName.Replace(" ", ""), DJFileMode.Open, EndianType.BigEndian); 
+                    //Opens the file using the DJsIO class
+                    DJIO[2] = new DJsIO((saveDrive + "Content\\0000000000000000\\C0DE9999\\" +  (Demo ? "\\00080000\\" : "\\00007000\\"))
+                        + GameName.Replace(" ", ""), DJFileMode.Open, EndianType.BigEndian); 
+                }
+                else
+                {
+                    string[] CharsToRemove = { ">", "<", "=", "?", ":", ";", "\"", "*", "+", ",", "/", "\\", "|", ".", " " };
+
+                    foreach (string i in CharsToRemove) { GameName = GameName.Replace(i, ""); }
+
+                    if (!Directory.Exists(saveDrive + "Content\\0000000000000000\\C0DE9999\\" + (Demo ? "\\00080000\\" : "\\00007000\\")))
+                    { Directory.CreateDirectory(saveDrive + "Content\\0000000000000000\\C0DE9999\\" + (Demo ? "\\00080000" : "\\00007000")); }
+
+                    //-- Create the file System File
+                    FileStream IOS = File.Open((saveDrive + "Content\\0000000000000000\\C0DE9999\\" + (Demo ? "\\00080000\\" : "\\00007000\\"))
+                        + GameName.Replace(" ", ""), FileMode.Create);
+                    IOS.Close();
+
+                    DJIO[2] = new DJsIO((saveDrive + "Content\\0000000000000000\\C0DE9999\\" + (Demo ? "\\00080000\\" : "\\00007000\\"))
+                        + GameName.Replace(" ", ""), DJFileMode.Open, EndianType.BigEndian); 
+                }
             }
-            else
+            catch (Exception ex)
             {
-                string[] CharsToRemove = { ">", "<", "=", "?", ":", ";", "\"", "*", "+", ",", "/", "\\", "|", ".", " " };
-
-                foreach (string i in CharsToRemove) { GameName = GameName.Replace(i, ""); }
-
-                if (!Directory.Exists(saveDrive + "Content\\0000000000000000\\C0DE9999\\" + (Demo ? "\\00080000\\" : "\\00007000\\")))
-                { Directory.CreateDirectory(saveDrive + "Content\\0000000000000000\\C0DE9999\\" + (Demo ? "\\00080000" : "\\00007000")); }
-
-                //-- Create the file System File
-                FileStream IOS = File.Open((saveDrive + "Content\\0000000000000000\\C0DE9999\\" + (Demo ? "\\00080000\\" : "\\00007000\\"))
-                    + GameName.Replace(" ", ""), FileMode.Create);
-                IOS.Close();
-
-                DJIO[2] = new DJsIO((saveDrive + "Content\\0000000000000000\\C0DE9999\\" + (Demo ? "\\00080000\\" : "\\00007000\\"))
-                    + GameName.Replace(" ", ""), DJFileMode.Open, EndianType.BigEndian); 
+                MessageBox.Show(ex.Message, "Error"); //Show the error
+                DJIO[0].Close();
+                DJIO[1].Close();
+                Reset();
+                return false;
             }
 
             // Accessed is false when the freshly created file could not be opened for writing.

@@ -98,6 +98,10 @@ namespace QuickBootX.Tests
             Assert.True(Creator.CreatePackage("Demo Game", true, true, Drive, "Some words"));
             Assert.True(Holds(Package("DemoGame", true), new byte[] { 0, 8, 0, 0 })); //GameDemo
             Assert.False(File.Exists(Path.Combine(Folder(false), "DemoGame")));
+            File.WriteAllText(Dir + "/file", ""); //a save drive where no folder can be made
+            Assert.False(Creator.CreatePackage("Game", false, true, Dir + "/file/", "Some words"));
+            Assert.Equal(1, Closed);
+            Assert.True(Creator.CreatePackage("Game", false, true, Drive, "Some words"));
         }
 
         [Fact]
